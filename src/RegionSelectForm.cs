@@ -187,6 +187,12 @@ namespace SaaS.OfficialWebSite.Screenshot
                 }
                 else if (_textDragIndex >= 0)
                 {
+                    // A drag under way puts the text back and brings back the toolbar it hid.
+                    if (_draggingText)
+                    {
+                        _textAnnotations[_textDragIndex].Location = _textDragOriginalPosition;
+                        ShowToolbarAfterDrag();
+                    }
                     CancelTextDrag();
                     InvalidateSelectionArea(Rectangle.Empty, _selection, false);
                 }
@@ -539,8 +545,8 @@ namespace SaaS.OfficialWebSite.Screenshot
                 else
                 {
                     // A copy of the old values is needed because the live annotation is mutated
-                    // just below; undo and redo both assign the stored object back into the list
-                    // at TextIndex.
+                    // just below; undo and redo each swap the stored object with the one in the
+                    // list at TextIndex, so the entry always holds the values to go back to.
                     TextAnnotation old = new TextAnnotation
                     {
                         Text = _textAnnotations[_inlineEditIndex].Text,
@@ -585,6 +591,10 @@ namespace SaaS.OfficialWebSite.Screenshot
                 return;
             _inlineEditor.Visible = false;
             _canvas.Controls.Remove(_inlineEditor);
+            // Keys go back to the form; a hidden editor that kept the focus (as under Mono) would
+            // take Escape and Ctrl+Z away from OnKeyDown. It is hidden first so losing the focus
+            // commits nothing.
+            Focus();
             _inlineEditIndex = -2;
             _inlineEditorFont?.Dispose();
             _inlineEditorFont = null;
@@ -1104,8 +1114,9 @@ namespace SaaS.OfficialWebSite.Screenshot
             }
 
             // An empty area means both rectangles were empty, and then the whole canvas is
-            // repainted.
-            if (invalidate.IsEmpty)
+            // repainted. So is it for a full repaint: the hint near the bottom, and the size badge
+            // left where a moved selection was, lie outside the selection's area.
+            if (invalidate.IsEmpty || !fast)
             {
                 _canvas.Invalidate();
             }
@@ -1378,7 +1389,6 @@ namespace SaaS.OfficialWebSite.Screenshot
                 return;
 
             HistoryAction action = _undoStack.Pop();
-            _redoStack.Push(action);
 
             switch (action.Type)
             {
@@ -1395,7 +1405,11 @@ namespace SaaS.OfficialWebSite.Screenshot
                     _textAnnotations.Insert(action.TextIndex, action.TextAnnotation);
                     break;
                 case HistoryActionType.ModifyText:
+                    // The stored and the listed annotation trade places, so the entry keeps the
+                    // edited values for Redo.
+                    TextAnnotation edited = _textAnnotations[action.TextIndex];
                     _textAnnotations[action.TextIndex] = action.TextAnnotation;
+                    action.TextAnnotation = edited;
                     break;
                 case HistoryActionType.MoveText:
                     // Undo of a move restores OldPosition in place; the entry's TextAnnotation
@@ -1404,6 +1418,8 @@ namespace SaaS.OfficialWebSite.Screenshot
                     break;
             }
 
+            // Pushed after the switch, so the entry carries what ModifyText traded.
+            _redoStack.Push(action);
             InvalidateSelectionArea(Rectangle.Empty, _selection, false);
         }
 
@@ -1413,7 +1429,6 @@ namespace SaaS.OfficialWebSite.Screenshot
                 return;
 
             HistoryAction action = _redoStack.Pop();
-            _undoStack.Push(action);
 
             switch (action.Type)
             {
@@ -1430,7 +1445,9 @@ namespace SaaS.OfficialWebSite.Screenshot
                     _textAnnotations.RemoveAt(action.TextIndex);
                     break;
                 case HistoryActionType.ModifyText:
+                    TextAnnotation old = _textAnnotations[action.TextIndex];
                     _textAnnotations[action.TextIndex] = action.TextAnnotation;
+                    action.TextAnnotation = old;
                     break;
                 case HistoryActionType.MoveText:
                     // Redo of a move reads the destination from the entry's own TextAnnotation,
@@ -1440,6 +1457,7 @@ namespace SaaS.OfficialWebSite.Screenshot
                     break;
             }
 
+            _undoStack.Push(action);
             InvalidateSelectionArea(Rectangle.Empty, _selection, false);
         }
 
