@@ -10,7 +10,8 @@ namespace SaaS.OfficialWebSite.Screenshot
         /// <summary>
         /// Makes the process per-monitor (V2) DPI aware, so a capture is taken in physical pixels
         /// on every monitor. Older Windows lack the newer calls, so each step falls back to the
-        /// next: per-monitor (8.1), then system-wide awareness.
+        /// next: per-monitor (8.1), then system-wide awareness. A missing DLL or function is a
+        /// TypeLoadException.
         /// </summary>
         public static void EnablePerMonitorV2()
         {
@@ -19,7 +20,7 @@ namespace SaaS.OfficialWebSite.Screenshot
                 if (NativeMethods.SetProcessDpiAwarenessContext(PerMonitorAwareV2Context))
                     return;
             }
-            catch (EntryPointNotFoundException)
+            catch (TypeLoadException)
             {
             }
 
@@ -29,7 +30,7 @@ namespace SaaS.OfficialWebSite.Screenshot
                 if (NativeMethods.SetProcessDpiAwareness(ProcessPerMonitorDpiAware) == 0)
                     return;
             }
-            catch (DllNotFoundException)
+            catch (TypeLoadException)
             {
             }
 

@@ -78,8 +78,8 @@ namespace SaaS.OfficialWebSite.Screenshot
         }
 
         /// <summary>
-        /// The owner paints the current colour as a strip near the bottom, so the label is kept
-        /// in the top part of the button.
+        /// The owner paints the current colour, initialColor at first, as a strip near the
+        /// bottom, so the label is kept in the top part of the button.
         /// </summary>
         public static Button CreateColorPickerButton(Color initialColor)
         {
