@@ -1114,8 +1114,8 @@ namespace SaaS.OfficialWebSite.Screenshot
             }
 
             // An empty area means both rectangles were empty, and then the whole canvas is
-            // repainted. So is it for a full repaint: the hint near the bottom, and the size badge
-            // left where a moved selection was, lie outside the selection's area.
+            // repainted. A full (not fast) repaint covers the whole canvas too: the hint near the
+            // bottom, and the size badge left where a moved selection was, lie outside this area.
             if (invalidate.IsEmpty || !fast)
             {
                 _canvas.Invalidate();
