@@ -43,7 +43,7 @@ namespace SaaS.OfficialWebSite.Screenshot
         /// </summary>
         public static Button CreateToolbarButton(string text, ToolbarActionKind kind)
         {
-            Button button = CreateFlatButton(text, 56);
+            Button button = CreateToolbarToggleButton(text, 56);
             if (kind == ToolbarActionKind.Copy)
                 button.BackColor = Accent;
             else if (kind == ToolbarActionKind.Discard)
@@ -51,9 +51,24 @@ namespace SaaS.OfficialWebSite.Screenshot
             return button;
         }
 
+        /// <summary>
+        /// The flat dark button that every toolbar button starts from.
+        /// </summary>
         public static Button CreateToolbarToggleButton(string text, int width)
         {
-            return CreateFlatButton(text, width);
+            Button button = new Button
+            {
+                Text = text,
+                Size = new Size(width, ButtonHeight),
+                Margin = new Padding(2, 0, 2, 0),
+                FlatStyle = FlatStyle.Flat,
+                BackColor = ButtonBack,
+                ForeColor = Color.White,
+                Font = CreateUiFont(),
+                UseVisualStyleBackColor = false
+            };
+            button.FlatAppearance.BorderSize = 0;
+            return button;
         }
 
         public static void SetToolbarToggleChecked(Button button, bool isChecked)
@@ -83,7 +98,7 @@ namespace SaaS.OfficialWebSite.Screenshot
         /// </summary>
         public static Button CreateColorPickerButton(Color initialColor)
         {
-            Button button = CreateFlatButton("颜色", 48);
+            Button button = CreateToolbarToggleButton("颜色", 48);
             button.TextAlign = ContentAlignment.TopCenter;
             button.Padding = new Padding(0, 0, 0, 6);
             return button;
@@ -176,23 +191,6 @@ namespace SaaS.OfficialWebSite.Screenshot
                 g.FillRectangle(back, box);
                 g.DrawString(text, font, Brushes.White, box, centered);
             }
-        }
-
-        private static Button CreateFlatButton(string text, int width)
-        {
-            Button button = new Button
-            {
-                Text = text,
-                Size = new Size(width, ButtonHeight),
-                Margin = new Padding(2, 0, 2, 0),
-                FlatStyle = FlatStyle.Flat,
-                BackColor = ButtonBack,
-                ForeColor = Color.White,
-                Font = CreateUiFont(),
-                UseVisualStyleBackColor = false
-            };
-            button.FlatAppearance.BorderSize = 0;
-            return button;
         }
     }
 }
