@@ -136,7 +136,9 @@ namespace SaaS.OfficialWebSite.Screenshot
         {
             if (disposing)
             {
-                // The menu is not in Controls, so the form must dispose it here.
+                // The menu is not in Controls, so the form must dispose it here, and the font it
+                // was given, which the menu does not dispose.
+                _contextMenu?.Font.Dispose();
                 _contextMenu?.Dispose();
                 _image?.Dispose();
                 _pictureBox.Image = null;

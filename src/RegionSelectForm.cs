@@ -204,6 +204,11 @@ namespace SaaS.OfficialWebSite.Screenshot
                 return;
             }
 
+            // While the text editor is open, Ctrl+Z and Ctrl+Y stay with it: undo here could take
+            // away the annotation under edit, which the commit then looks up by index.
+            if (IsInlineEditing())
+                return;
+
             if (e.Control && e.KeyCode == Keys.Z)
             {
                 e.Handled = true;
@@ -699,6 +704,7 @@ namespace SaaS.OfficialWebSite.Screenshot
             finally
             {
                 g.Clip = clip;
+                clip.Dispose();
             }
         }
 
@@ -1040,6 +1046,7 @@ namespace SaaS.OfficialWebSite.Screenshot
                     Point p2 = new Point(sel.X + _shapeCurrent.X, sel.Y + _shapeCurrent.Y);
                     AnnotationHelper.DrawShape(g, _activeTool, p1, p2, _drawColor, GetShapeLineArrow());
                     g.Clip = saveClip;
+                    saveClip.Dispose();
                 }
 
                 ScreenshotTheme.DrawSelectionFrame(g, sel, dragInProgress);
@@ -1377,9 +1384,10 @@ namespace SaaS.OfficialWebSite.Screenshot
 
         private void PushUndoAction(HistoryAction action)
         {
-            // A new action makes the redo branch unreachable, so it is dropped. Redo entries
-            // popped here keep their image snapshots, unlike ClearHistory, which disposes them.
-            _redoStack.Clear();
+            // A new action makes the redo branch unreachable, so it is dropped, with the image
+            // snapshots its entries own, as in ClearHistory.
+            while (_redoStack.Count > 0)
+                _redoStack.Pop().ImageSnapshot?.Dispose();
             _undoStack.Push(action);
         }
 

@@ -137,6 +137,14 @@ namespace SaaS.OfficialWebSite.Screenshot.Tests
                 Assert.Equal("二", texts[0].Text);
                 Ui.Key(form, Keys.Control | Keys.Y);
                 Assert.Empty(texts);
+
+                // Ctrl+Z while a text is being edited leaves the annotation under edit in place.
+                Ui.Mouse(form, "Canvas_MouseDown", 100, 100);
+                Ui.Type(form, "三");
+                Ui.Mouse(form, "Canvas_MouseDown", 105, 105);
+                Ui.Key(form, Keys.Control | Keys.Z);
+                Ui.Type(form, "四");
+                Assert.Equal("四", texts[0].Text);
             }
         }
 
