@@ -43,28 +43,19 @@ namespace SaaS.OfficialWebSite.Screenshot
             int displayWidth = Math.Max(80, (int)(_image.Width * scale));
             int displayHeight = Math.Max(80, (int)(_image.Height * scale));
 
-            int pictureX = BorderWidth;
-            int pictureY = BorderWidth;
-            int picW = displayWidth;
-            int picH = displayHeight;
-
-            int formWidth = picW + BorderWidth * 2;
-            int formHeight = picH + BorderWidth * 2;
-
-            ClientSize = new Size(formWidth, formHeight);
+            ClientSize = new Size(displayWidth + BorderWidth * 2, displayHeight + BorderWidth * 2);
 
             var workingArea = anchorScreen.WorkingArea;
             // With no border, Width and Height equal ClientSize, so this centres the whole window
             // on the working area.
-            var loc = new Point(
+            Location = new Point(
                 workingArea.Left + (workingArea.Width - Width) / 2,
                 workingArea.Top + (workingArea.Height - Height) / 2);
-            Location = loc;
 
             _pictureBox = new PictureBox
             {
-                Location = new Point(pictureX, pictureY),
-                Size = new Size(picW, picH),
+                Location = new Point(BorderWidth, BorderWidth),
+                Size = new Size(displayWidth, displayHeight),
                 SizeMode = PictureBoxSizeMode.Zoom,
                 Image = _image,
                 BackColor = ScreenshotTheme.SurfaceCard,
@@ -154,10 +145,10 @@ namespace SaaS.OfficialWebSite.Screenshot
 
             _dragging = true;
             var pb = (Control)sender;
-            _dragOffset = pb.PointToScreen(e.Location);
+            var screen = pb.PointToScreen(e.Location);
             // Cursor offset from the window's top-left, in screen coordinates. Moves keep it
             // constant, so the window follows the cursor.
-            _dragOffset = new Point(_dragOffset.X - Left, _dragOffset.Y - Top);
+            _dragOffset = new Point(screen.X - Left, screen.Y - Top);
             // Capture keeps move events arriving when a fast drag outruns the picture box.
             pb.Capture = true;
         }
