@@ -261,11 +261,10 @@ namespace SaaS.OfficialWebSite.Screenshot
                 AutoSize = true,
                 FlowDirection = FlowDirection.LeftToRight,
                 WrapContents = false,
-                Margin = Padding.Empty,
+                Margin = new Padding(0, 6, 0, 0),
                 Padding = Padding.Empty,
                 BackColor = Color.Transparent
             };
-            actionRow.Margin = new Padding(0, 6, 0, 0);
 
             Button btnCopy = ScreenshotTheme.CreateToolbarButton("复制", ToolbarActionKind.Copy);
             Button btnSave = ScreenshotTheme.CreateToolbarButton("保存", ToolbarActionKind.Save);
@@ -631,8 +630,7 @@ namespace SaaS.OfficialWebSite.Screenshot
                 return;
 
             Point localPoint = new Point(_inlineEditor.Left - _selection.X, _inlineEditor.Top - _selection.Y);
-            Size size = MeasureInlineEditorSize(_inlineEditor.Text, localPoint.X);
-            _inlineEditor.Size = size;
+            _inlineEditor.Size = MeasureInlineEditorSize(_inlineEditor.Text, localPoint.X);
         }
 
         private void BeginTextDrag(int index, Point localPoint)
@@ -790,8 +788,7 @@ namespace SaaS.OfficialWebSite.Screenshot
             // and then goes on to be handled as usual.
             if (IsInlineEditing())
             {
-                Rectangle editorBounds = _inlineEditor.Bounds;
-                if (editorBounds.Contains(e.Location))
+                if (_inlineEditor.Bounds.Contains(e.Location))
                     return;
                 CommitInlineTextEdit();
             }
